@@ -97,7 +97,7 @@ namespace TokenExportAnaf
                         UpdateLoadingLabel("🌐 Se obtine codul de autorizare...");
                         _animationRunning = true;
                         var animationTask = AnimateLabelAsync();
-                        response = client.GetAsync(url).GetAwaiter().GetResult();
+                        response = await client.GetAsync(url);
                         if (response.RequestMessage?.RequestUri != null &&
                             response.RequestMessage.RequestUri.Query.Contains("code="))
                         {
@@ -132,8 +132,8 @@ namespace TokenExportAnaf
                             tokenRequest.Headers.Add("token_content_type", "JWT");
                             try
                             {
-                                response = client.SendAsync(tokenRequest).GetAwaiter().GetResult();
-                                string resultString = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+                                response = await client.SendAsync(tokenRequest);
+                                string resultString = await response.Content.ReadAsStringAsync();
 
                                 if (!string.IsNullOrWhiteSpace(resultString) && resultString.Contains("access_token"))
                                 {
@@ -278,7 +278,8 @@ namespace TokenExportAnaf
 
         public void Write(string key, string value, string section = "Settings")
         {
-            WritePrivateProfileString(section, key, value, PathFile);
+            if (WritePrivateProfileString(section, key, value, PathFile) == 0)
+                throw new IOException("Nu s-a putut scrie fisierul " + PathFile);
         }
 
         public string Read(string key, string section = "Settings")
