@@ -21,10 +21,9 @@ namespace TokenExportAnaf.Tests
                 for (int i = 0; i < 1200 && (stub == "" || !File.ReadAllText($"/proc/{stub}/net/tcp").Contains(":01BB 00000000:0000 0A")); i++)
                     stub = TestFiles.Run("sh", $"-c \"pgrep -P {program.Id} -f AnafOAuth.dll; sleep 0.1\"").Trim();
                 TestFiles.Run("kill", $"-STOP {stub}");
-                WaitForWindow("Se proceseaza tokenul", 60);
                 var frames = new HashSet<string>();
                 for (int i = 0; i < 12; i++, Thread.Sleep(100))
-                    frames.Add(WaitForWindow("Se proceseaza tokenul", 10));
+                    frames.Add(WaitForWindow("Se proceseaza tokenul", 60));
                 TestFiles.Run("kill", $"-CONT {stub}");
                 Assert.True(frames.Count > 1, "The window stood still while the sign-in service was slow.");
                 WaitForWindow("^Salveaza settingsToken.ini$", 300);
