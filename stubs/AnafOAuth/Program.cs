@@ -25,7 +25,7 @@ builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, 4
     https.AllowAnyClientCertificate(); // checked against the CA by authorize
 })));
 var app = builder.Build();
-var codes = new ConcurrentDictionary<string, (string ClientId, string RedirectUri, string Subject)>();
+var codes = new ConcurrentDictionary<string, string>(); // code -> certificate subject
 byte[] signingKey = RandomNumberGenerator.GetBytes(32);
 
 app.MapGet("/", () => Results.Text("ANAF"));
@@ -41,7 +41,7 @@ app.MapGet("/anaf-oauth2/v1/authorize", async (HttpContext context) =>
     if (query["client_id"] != clientId || query["redirect_uri"] != redirectUri)
         return Results.Json(new { error = "invalid_client" }, statusCode: 400);
     string code = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-    codes[code] = (clientId, redirectUri, certificate.Subject);
+    codes[code] = certificate.Subject;
     return Results.Redirect($"{redirectUri}?code={code}");
 });
 
@@ -52,9 +52,9 @@ app.MapPost("/anaf-oauth2/v1/token", async (HttpContext context) =>
         return Results.Json(new { error = "unsupported_grant_type" }, statusCode: 400);
     if (form["client_id"] != clientId || form["client_secret"] != clientSecret)
         return Results.Json(new { error = "invalid_client" }, statusCode: 400);
-    if (!codes.TryRemove(form["code"].ToString(), out var grant) || grant.ClientId != form["client_id"] || grant.RedirectUri != form["redirect_uri"])
+    if (!codes.TryRemove(form["code"].ToString(), out var subject) || form["redirect_uri"] != redirectUri)
         return Results.Json(new { error = "invalid_grant" }, statusCode: 400);
-    var payload = new { sub = grant.Subject, client_id = grant.ClientId, exp = DateTimeOffset.UtcNow.AddSeconds(ExpiresIn).ToUnixTimeSeconds() };
+    var payload = new { sub = subject, client_id = clientId, exp = DateTimeOffset.UtcNow.AddSeconds(ExpiresIn).ToUnixTimeSeconds() };
     return Results.Json(new { access_token = Jwt(payload), token_type = "Bearer", expires_in = ExpiresIn });
 });
 
